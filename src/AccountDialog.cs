@@ -50,3 +50,5 @@ public sealed class AccountDialog : Form
         AcceptButton = login;
     }
 }
+
+public enum AccountDialogAction { Login, Register }

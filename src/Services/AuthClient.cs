@@ -114,8 +114,8 @@ public sealed class AuthClient : IDisposable
         // when absent the byte count in the loop is the only check.
         if (response.Content.Headers.ContentLength is { } announced && announced != expectedSize)
             throw new InvalidOperationException("HTTP Content-Length manifest boyutuyla uyuşmuyor.");
-        await using var input = await response.Content.ReadAsStreamAsync(cancellationToken);
-        await using var output = new FileStream(destination, FileMode.Create, FileAccess.Write, FileShare.None, 256 * 1024, true);
+        using var input = await response.Content.ReadAsStreamAsync(cancellationToken);
+        using var output = new FileStream(destination, FileMode.Create, FileAccess.Write, FileShare.None, 256 * 1024, true);
         var buffer = new byte[128 * 1024];
         long total = 0;
         // The running total is checked before each write, so at most expectedSize bytes ever reach

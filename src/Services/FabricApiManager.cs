@@ -73,8 +73,8 @@ public static class FabricApiManager
                 // A declared length over 64 MiB fails early; without the header the loop's running
                 // total enforces the same cap.
                 if (response.Content.Headers.ContentLength is { } announced && (announced <= 0 || announced > MaxFabricApiBytes)) throw new InvalidOperationException("Fabric API boyutu policy dışında.");
-                await using var input = await response.Content.ReadAsStreamAsync(cancellationToken);
-                await using (var output = new FileStream(temp, FileMode.Create, FileAccess.Write, FileShare.None, 256 * 1024, true))
+                using var input = await response.Content.ReadAsStreamAsync(cancellationToken);
+                using (var output = new FileStream(temp, FileMode.Create, FileAccess.Write, FileShare.None, 256 * 1024, true))
                 {
                     var buffer = new byte[128 * 1024]; long total = 0;
                     while (true) { int read = await input.ReadAsync(buffer, cancellationToken); if (read <= 0) break; total += read; if (total > MaxFabricApiBytes) throw new InvalidOperationException("Fabric API indirme limiti aşıldı."); await output.WriteAsync(buffer.AsMemory(0, read), cancellationToken); }
@@ -102,5 +102,5 @@ public static class FabricApiManager
     }
 
     private static async Task<string> Sha512FileAsync(string path, CancellationToken ct)
-    { await using var stream = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.Read, 128 * 1024, true); using var sha = SHA512.Create(); var hash = await sha.ComputeHashAsync(stream, ct); return Convert.ToHexString(hash).ToLowerInvariant(); }
+    { using var stream = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.Read, 128 * 1024, true); using var sha = SHA512.Create(); var hash = await sha.ComputeHashAsync(stream, ct); return Convert.ToHexString(hash).ToLowerInvariant(); }
 }

@@ -74,7 +74,7 @@ public sealed class LauncherIpcServer : IAsyncDisposable
 
     private async Task HandleClientAsync(NamedPipeServerStream pipe)
     {
-        await using var _ = pipe;
+        using var _ = pipe;
         try
         {
             var allowed = _allowedProcessId;

@@ -17,7 +17,7 @@ public static class LauncherUpdateService
 {
     internal const string ManifestPath = "/launcher/update-manifest.json";
     internal const string KeyId = "prod-release-2026-09";
-    private const string PublicKeyBase64 = "8dQDzXtdt6MG+2lpYpq7IDV9ofYbxzxhjtc9aWLjFb4=";
+    internal const string PublicKeyBase64 = "8dQDzXtdt6MG+2lpYpq7IDV9ofYbxzxhjtc9aWLjFb4=";
     /// <summary>
     /// Prefixed to the payload bytes before signature checking, so a signature only verifies for
     /// this exact domain string plus payload.
@@ -182,10 +182,10 @@ public static class LauncherUpdateService
         // An early size check when the server sends Content-Length; without it, the loop and the
         // final check still enforce size.
         if (response.Content.Headers.ContentLength is { } length && length != manifest.Size) throw new InvalidOperationException("İndirilen EXE Content-Length değeri uyuşmuyor.");
-        await using var network = await response.Content.ReadAsStreamAsync(timeout.Token);
+        using var network = await response.Content.ReadAsStreamAsync(timeout.Token);
         // CreateNew fails if the stage file already exists, so a stale file is never appended to
         // or reused.
-        await using var output = new FileStream(destination, FileMode.CreateNew, FileAccess.Write, FileShare.None, 128 * 1024, true);
+        using var output = new FileStream(destination, FileMode.CreateNew, FileAccess.Write, FileShare.None, 128 * 1024, true);
         using var hasher = IncrementalHash.CreateHash(HashAlgorithmName.SHA256);
         long total = 0; var buffer = new byte[128 * 1024]; int count;
         while ((count = await network.ReadAsync(buffer, timeout.Token)) > 0)
@@ -244,8 +244,8 @@ public static class LauncherUpdateService
         // Checks the header first, then enforces the limit again while reading, since
         // Content-Length can be absent.
         if (response.Content.Headers.ContentLength is { } length && length > cap) throw new InvalidOperationException("Manifest çok büyük.");
-        await using var stream = await response.Content.ReadAsStreamAsync(ct);
-        await using var target = new MemoryStream();
+        using var stream = await response.Content.ReadAsStreamAsync(ct);
+        using var target = new MemoryStream();
         var chunk = new byte[4096]; int count;
         while ((count = await stream.ReadAsync(chunk, ct)) > 0)
         {
@@ -255,13 +255,13 @@ public static class LauncherUpdateService
         return target.ToArray();
     }
 
-    private static byte[] Decode64(string value)
+    internal static byte[] Decode64(string value)
     {
         // Accepts base64url: maps - and _ back to + and /, then pads to a multiple of 4 (a length
         // of 10 gets 2 '=').
         var text = value.Replace('-', '+').Replace('_', '/'); text += new string('=', (4 - text.Length % 4) % 4);
         return Convert.FromBase64String(text);
     }
-    private static byte[] Combine(byte[] first, byte[] second) { var result = new byte[first.Length + second.Length]; Buffer.BlockCopy(first, 0, result, 0, first.Length); Buffer.BlockCopy(second, 0, result, first.Length, second.Length); return result; }
+    internal static byte[] Combine(byte[] first, byte[] second) { var result = new byte[first.Length + second.Length]; Buffer.BlockCopy(first, 0, result, 0, first.Length); Buffer.BlockCopy(second, 0, result, first.Length, second.Length); return result; }
     internal static void TryDelete(string path) { try { if (File.Exists(path)) File.Delete(path); } catch { } }
 }

@@ -44,8 +44,10 @@ public static class ManagedClientRuntime
             File.Move(temp, target, true);
             try { File.SetAttributes(target, FileAttributes.Normal); } catch { }
             // The release state is committed only after the jar is in place; a failure anywhere
-            // above throws first and commits nothing.
-            ReleaseStateStore.Commit(manifest.ReleaseCounter, manifest.ReleaseId, manifest.ClientSha256);
+            // above throws first and commits nothing, and a refused commit (rollback) takes the jar
+            // back out.
+            try { ReleaseStateStore.Commit(manifest.ReleaseCounter, manifest.ReleaseId, manifest.ClientSha256); }
+            catch { TryDelete(target); throw; }
             return new RuntimeClient(target, actual, manifest.ClientVersion, manifest.ReleaseCounter, manifest.ReleaseId, manifest.FabricLoaderVersion);
         }
         finally { TryDelete(temp); }
@@ -102,5 +104,32 @@ public static class ManagedClientRuntime
         // Every error is swallowed, so callers must check File.Exists themselves.
         try { if (!File.Exists(path)) return; File.SetAttributes(path, FileAttributes.Normal); File.Delete(path); }
         catch { }
+    }
+}
+
+public static class RuntimeConfig
+{
+    public const string MinecraftVersion = "1.20.1";
+
+    /// <summary>
+    /// Set by GARROTIA_DEV=1: the local backend, its published release key and no self-update.
+    /// </summary>
+    public static bool DevelopmentMode => Environment.GetEnvironmentVariable("GARROTIA_DEV") == "1";
+
+    public static string AppRoot => Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "GarroTia");
+
+    public static string BackendUrl => DevelopmentMode ? "http://127.0.0.1:8787" : "https://auth.soldevik.com";
+
+    public static string InstanceRoot(string minecraftVersion) => Path.Combine(AppRoot, "instances", minecraftVersion);
+
+    /// <summary>
+    /// Only https is trusted; plain http is allowed for a loopback backend in development mode alone.
+    /// </summary>
+    public static Uri ValidateBackendUri(string value)
+    {
+        if (Uri.TryCreate(value, UriKind.Absolute, out var uri) &&
+            (uri.Scheme == Uri.UriSchemeHttps || (uri.Scheme == Uri.UriSchemeHttp && uri.IsLoopback && DevelopmentMode)))
+            return uri;
+        throw new InvalidOperationException("Backend adresi güvenli değil: " + value);
     }
 }
