@@ -57,14 +57,11 @@ public sealed class LauncherIpcServer : IAsyncDisposable
             try { await pipe.WaitForConnectionAsync(_cts.Token); }
             catch(OperationCanceledException) { await pipe.DisposeAsync(); break; }
             catch { await pipe.DisposeAsync(); continue; }
-            Task? handler = null;
-            handler = Task.Run(async () =>
-            {
-                // Each handler removes itself when done, so the set holds only running connections
-                // for the shutdown wait.
-                try { await HandleClientAsync(pipe); } finally { reaped(handler!); }
-            });
+            // Removal is hooked on only after the handler is in the set, so even one that ends at
+            // once is removed and the set holds only running connections for the shutdown wait.
+            var handler = Task.Run(() => HandleClientAsync(pipe));
             lock (handlers) handlers.Add(handler);
+            _ = handler.ContinueWith(reaped, TaskScheduler.Default);
         }
         List<Task> pending;
         lock (handlers) pending = handlers.ToList();

@@ -48,13 +48,13 @@ public static class ManagedMinecraftService
     }
 
     /// <summary>
-    /// Checks run just before launch. The installed loader name must contain the signed loader
+    /// Checks run just before launch. The installed loader name must name exactly the signed loader
     /// version, and an empty version is rejected. The mods folder may hold only the runtime jar and
     /// the Fabric API jar. The runtime jar's hash must still match what was verified at download.
     /// </summary>
     public static async Task ValidateManagedRuntimeAsync(PreparedMinecraft prepared, RuntimeClient runtime, string fabricApiPath, CancellationToken cancellationToken = default)
     {
-        if (string.IsNullOrWhiteSpace(runtime.FabricLoaderVersion) || !prepared.FabricVersionName.Contains(runtime.FabricLoaderVersion, StringComparison.OrdinalIgnoreCase))
+        if (string.IsNullOrWhiteSpace(runtime.FabricLoaderVersion) || !prepared.FabricVersionName.StartsWith("fabric-loader-" + runtime.FabricLoaderVersion + "-", StringComparison.OrdinalIgnoreCase))
             throw new InvalidOperationException("Fabric Loader sürümü signed manifest ile uyuşmuyor. Beklenen: " + runtime.FabricLoaderVersion + ", kurulu: " + prepared.FabricVersionName);
 
         // Full paths are compared without case, as Windows paths are, so relative or differently
