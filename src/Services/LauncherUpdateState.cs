@@ -45,8 +45,8 @@ internal static class LauncherUpdateStateStore
         var next = new LauncherUpdateState { HighestCounter = manifest.UpdateCounter, Sha256 = manifest.Sha256 };
         // Writes to a unique temp file and then moves it over the target, so an interrupted write
         // never leaves a half-written state file.
-        var target = Filename + ".tmp." + Guid.NewGuid().ToString("N");
-        File.WriteAllText(target, JsonSerializer.Serialize(next));
-        File.Move(target, Filename, overwrite: true);
+        var temp = Filename + ".tmp." + Guid.NewGuid().ToString("N");
+        File.WriteAllText(temp, JsonSerializer.Serialize(next));
+        File.Move(temp, Filename, overwrite: true);
     }
 }

@@ -37,8 +37,8 @@ internal static class ReleaseStateStore
         if (releaseCounter == current.HighestCounter && !sha256.Equals(current.Sha256, StringComparison.OrdinalIgnoreCase))
             throw new InvalidOperationException("Aynı release sayacı farklı TellaviaClient hash'i içeriyor.");
         // A unique temp file moved over the target, so an interrupted write never leaves half a file.
-        var target = Filename + ".tmp." + Guid.NewGuid().ToString("N");
-        File.WriteAllText(target, JsonSerializer.Serialize(new ReleaseState { HighestCounter = releaseCounter, ReleaseId = releaseId, Sha256 = sha256 }));
-        File.Move(target, Filename, true);
+        var temp = Filename + ".tmp." + Guid.NewGuid().ToString("N");
+        File.WriteAllText(temp, JsonSerializer.Serialize(new ReleaseState { HighestCounter = releaseCounter, ReleaseId = releaseId, Sha256 = sha256 }));
+        File.Move(temp, Filename, true);
     }
 }
