@@ -1,8 +1,6 @@
 using System.Net.Http.Json;
 using System.Text.Json;
-using System.IO;
 using GarroTia.Models;
-using GarroTia;
 
 namespace GarroTia.Services;
 
@@ -90,14 +88,13 @@ public sealed class AuthClient : IDisposable
         }
         else
         {
-            var safe = downloadPath;
             // Relative paths containing ".." or a backslash are rejected before they are combined
             // with the base.
-            if (safe.Contains("..", StringComparison.Ordinal) || safe.Contains('\\'))
+            if (downloadPath.Contains("..", StringComparison.Ordinal) || downloadPath.Contains('\\'))
             {
                 throw new InvalidOperationException("Geçersiz artifact download path.");
             }
-            uri = new Uri(backend, safe.TrimStart('/'));
+            uri = new Uri(backend, downloadPath.TrimStart('/'));
         }
 
         using var response = await _http.GetAsync(uri, HttpCompletionOption.ResponseHeadersRead, cancellationToken);
@@ -199,9 +196,9 @@ public sealed class AuthClient : IDisposable
         {
         }
 
-        var response2 = new T();
-        typeof(T).GetProperty("Error")?.SetValue(response2, fallback + $" (HTTP {(int)response.StatusCode})");
-        return response2;
+        var result = new T();
+        typeof(T).GetProperty("Error")?.SetValue(result, fallback + $" (HTTP {(int)response.StatusCode})");
+        return result;
     }
 
     private static string Normalize(string value)

@@ -1,6 +1,3 @@
-using System.Net.Http;
-using System.Net.Http.Json;
-
 namespace GarroTia.Services;
 
 public sealed record RuntimeClient(string JarPath, string Sha256, string Version, long ReleaseCounter, string ReleaseId, string FabricLoaderVersion);
@@ -35,7 +32,7 @@ public static class ManagedClientRuntime
             status?.Invoke("TellaviaClient " + manifest.ClientVersion + " indiriliyor");
             await auth.DownloadClientAsync(backendUrl, manifest.DownloadPath, temp, manifest.ClientSize, cancellationToken);
             status?.Invoke("Artifact SHA-256 doğrulanıyor");
-            var actual = await Services.HashService.Sha256FileAsync(temp, cancellationToken);
+            var actual = await HashService.Sha256FileAsync(temp, cancellationToken);
             if (!actual.Equals(manifest.ClientSha256, StringComparison.OrdinalIgnoreCase))
                 throw new InvalidOperationException("TellaviaClient SHA-256 doğrulaması başarısız.");
             ValidateFabricClientJar(temp);
