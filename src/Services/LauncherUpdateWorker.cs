@@ -80,7 +80,7 @@ internal static class LauncherUpdateWorker
                 var confirmed = false;
                 // Up to 360 × 250 ms, about 90 s, for the ack file. The process must still be
                 // alive 1 s after the ack appears.
-                for (var ticks = 0; ticks < 360; ticks++)
+                for (var poll = 0; poll < 360; poll++)
                 {
                     if (newProcess.HasExited) break;
                     if (File.Exists(ack)) { Thread.Sleep(1000); confirmed = !newProcess.HasExited; break; }
@@ -114,10 +114,10 @@ internal static class LauncherUpdateWorker
             // directory under the expected signed-<id>.json name.
             if (args.Length >= 5)
             {
-                var manifest = args[4];
-                if (Path.GetDirectoryName(Path.GetFullPath(manifest)) is { } parent && parent.Equals(Path.GetFullPath(LauncherUpdateService.UpdateDirectory), StringComparison.OrdinalIgnoreCase)
-                    && Regex.IsMatch(Path.GetFileName(manifest), "^signed-[0-9a-f]{32}\\.json$"))
-                    LauncherUpdateService.TryDelete(manifest);
+                var manifestPath = args[4];
+                if (Path.GetDirectoryName(Path.GetFullPath(manifestPath)) is { } parent && parent.Equals(Path.GetFullPath(LauncherUpdateService.UpdateDirectory), StringComparison.OrdinalIgnoreCase)
+                    && Regex.IsMatch(Path.GetFileName(manifestPath), "^signed-[0-9a-f]{32}\\.json$"))
+                    LauncherUpdateService.TryDelete(manifestPath);
             }
         }
     }
