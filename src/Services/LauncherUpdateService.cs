@@ -23,7 +23,7 @@ public static class LauncherUpdateService
     /// this exact domain string plus payload.
     /// </summary>
     internal const string Domain = "SOLDEVIK-LAUNCHER-UPDATE-V1\n";
-    internal const long MaxExeSize = 367001600;
+    internal const long MaxExeSize = 350L * 1024 * 1024;
     private static readonly JsonSerializerOptions JsonOptions = new() { PropertyNameCaseInsensitive = true };
     /// <summary>
     /// Three numeric parts of up to four digits, plus an optional suffix after a dash;
